@@ -22,11 +22,11 @@ namespace EFCore
 
         public override void Handle(CoreContext aContext, DataChangingEventArgs e)
         {
-            if (e.DataChangingType != DataChangingType.Removing)
+            if (e.DataChangingType != DataChangingType.Deleting)
             {
                 return;
             }
-            // Assumes Removing always arrives as ListChangingEventArgs; other arg types make le
+            // Assumes Deleting always arrives as ListChangingEventArgs; other arg types make le
             // null and the next line throws.
             ListChangingEventArgs le = e as ListChangingEventArgs;
 
@@ -108,7 +108,7 @@ namespace EFCore
             {
                 lObject = (e as ObjectChangingEventArgs).Object;
             }
-            else if (e.DataChangingType == DataChangingType.Removing)
+            else if (e.DataChangingType == DataChangingType.Deleting)
             {
                 lObject = (e as ListChangingEventArgs).Object;
             }

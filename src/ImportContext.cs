@@ -10,7 +10,6 @@ using System.Data.Entity.Core.Metadata.Edm;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
-using System.Runtime.Remoting.Messaging;
 using System.Data.Entity.Core.Objects.DataClasses;
 
 namespace EFCore
