@@ -1,0 +1,59 @@
+using System;
+using System.Data.Entity;
+using System.IO;
+using SqlServerStandIn;
+
+namespace EFCore.Tests
+{
+    // Each test opens its own SQLite file in a fresh temporary folder through the SQL Server stand-in.
+    public static class TestDatabase
+    {
+        public const long DistanceDomain = 1;
+
+        static TestDatabase()
+        {
+            DbConfiguration.SetConfiguration(new StandInConfiguration());
+        }
+
+        public static string NewConnectionString()
+        {
+            string lFolder = Path.Combine(Path.GetTempPath(), "efcore-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(lFolder);
+            return "Data Source=" + Path.Combine(lFolder, "test.db");
+        }
+
+        /// <summary>
+        /// A new database holding the measure Length with metre (base) and kilometre, and the domain
+        /// Distance on metre.
+        /// </summary>
+        public static string NewLengthDatabase()
+        {
+            string lDb = NewConnectionString();
+            using (var lContext = new CoreContext(lDb))
+            {
+                var lLength = lContext.Measures.Add();
+                lLength._Name = "Length";
+                var lMetre = AddUnit(lLength, "metre", "m", 1);
+                lMetre._Base = true;
+                AddUnit(lLength, "kilometre", "km", 1000);
+                var lDistance = lContext.Domains.Add();
+                lDistance.Name = "Distance";
+                lDistance._SystemId = DistanceDomain;
+                lDistance.SourceUOM = lMetre;
+                if (!(lContext.Save(true) is SuccessfullSave))
+                    throw new InvalidOperationException("The test database was not saved.");
+            }
+            return lDb;
+        }
+
+        public static UnitOfMeasure AddUnit(Measure aMeasure, string aName, string aSymbol, double aFactor)
+        {
+            var lUnit = aMeasure.Units.Add();
+            lUnit.Name = aName;
+            lUnit.Symbol = aSymbol;
+            lUnit.Factor_B = aFactor;
+            lUnit.Factor_C = 1;
+            return lUnit;
+        }
+    }
+}
