@@ -16,7 +16,7 @@ namespace EFCore
     {
         public DeletingReferedObjectRule() : base(Properties.Resources.CanNotDeleteObjectReferencedByOthers) {}
         public DeletingReferedObjectRule(string aMessage) : base(aMessage) { }
-        public DeletingReferedObjectRule(params CoreContext[] aLocals) : base(Properties.Resources.CanNotChangePropertyOfReferecedObject) { Locals = aLocals; }
+        public DeletingReferedObjectRule(params CoreContext[] aLocals) : base(Properties.Resources.CanNotDeleteObjectReferencedByOthers) { Locals = aLocals; }
         public DeletingReferedObjectRule(string aMessage, params CoreContext[] aLocals) : base(aMessage) { Locals = aLocals; }
         public CoreContext[] Locals { get; private set; }
 

@@ -14,6 +14,7 @@ namespace EFCore
 
         public ReadContext(CustomEFObject Root, CoreContext References)
         {
+            root = Root;
             references = References;
         }
 

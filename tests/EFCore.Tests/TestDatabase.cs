@@ -8,7 +8,7 @@ namespace EFCore.Tests
     // Each test opens its own SQLite file in a fresh temporary folder through the SQL Server stand-in.
     public static class TestDatabase
     {
-        public const long DistanceDomain = 1;
+        public const long DistanceDomain = 12;
 
         static TestDatabase()
         {
@@ -24,12 +24,12 @@ namespace EFCore.Tests
 
         /// <summary>
         /// A new database holding the measure Length with metre (base) and kilometre, and the domain
-        /// Distance on metre.
+        /// Distance on metre, made by the context that aOpen opens (a CoreContext by default).
         /// </summary>
-        public static string NewLengthDatabase()
+        public static string NewLengthDatabase(Func<string, CoreContext> aOpen = null)
         {
             string lDb = NewConnectionString();
-            using (var lContext = new CoreContext(lDb))
+            using (var lContext = aOpen != null ? aOpen(lDb) : new CoreContext(lDb))
             {
                 var lLength = lContext.Measures.Add();
                 lLength._Name = "Length";

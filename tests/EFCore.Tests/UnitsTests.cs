@@ -5,16 +5,6 @@ using Xunit;
 
 namespace EFCore.Tests
 {
-    // A caller's record with a measured property, written the way the library expects.
-    public class Rod : CustomEFObject
-    {
-        public double _Length { get; set; }
-
-        public double Length { get { return GetMeasured(() => _Length, 12); } }
-
-        public double Weight { get { return _Length * 2; } }
-    }
-
     public class UnitsTests
     {
         [Fact]
@@ -37,8 +27,8 @@ namespace EFCore.Tests
         [Fact]
         public void GetDomainIdReadsTheGetter()
         {
-            Assert.Equal(12, typeof(Rod).GetProperty("Length").GetDomainId());
-            Assert.Equal(-1, typeof(Rod).GetProperty("Weight").GetDomainId());
+            Assert.Equal(TestDatabase.DistanceDomain, typeof(Gauge).GetProperty("Length").GetDomainId());
+            Assert.Equal(-1, typeof(Gauge).GetProperty("_Length").GetDomainId());
         }
     }
 }
