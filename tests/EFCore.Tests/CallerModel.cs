@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Entity;
 
@@ -24,6 +25,103 @@ namespace EFCore.Tests
         }
     }
 
+    // An owner with a positional list, a sorted list, a single child and a one-to-one part.
+    public class Route : CustomEFObject
+    {
+        public Route()
+        {
+            _Steps = new EFList<Route, Step>(this, t => t._Steps, (c, o) => c.Route = o);
+            _Marks = new EFList<Route, Mark>(this, t => t._Marks, (c, o) => c.Route = o);
+            _Plate = new EFSingleChild<Route, Plate>(this, t => t._Plate, (c, o) => c.Route = o, false);
+            Badge = new EFOneToOne<Route, Badge>(this, t => t._Badge, (c, o) => c.Route = o);
+        }
+
+        public string _Name { get; set; }
+
+        public EFList<Route, Step> _Steps { get; private set; }
+
+        [NotMapped]
+        public EFList<Route, Step> Steps { get { _Steps.LoadData(); return _Steps; } }
+
+        public EFList<Route, Mark> _Marks { get; private set; }
+
+        [NotMapped]
+        public EFList<Route, Mark> Marks { get { _Marks.LoadData(); return _Marks; } }
+
+        public EFSingleChild<Route, Plate> _Plate { get; private set; }
+
+        [NotMapped]
+        public EFOneToOne<Route, Badge> Badge { get; private set; }
+
+        public Badge _Badge { get { return Badge.Child; } set { Badge.Child = value; } }
+    }
+
+    public class Step : CustomEFObject, IPositional
+    {
+        public Step()
+        {
+            _Route = new EFOwnership<Route, Step>(this, t => t.Route, t => t.Steps);
+        }
+
+        public string _Name { get; set; }
+
+        public int _Position { get; set; }
+
+        [NotMapped]
+        public int Position { get { return _Position; } set { SetValue(_Position, value, v => _Position = v); } }
+
+        public EFOwnership<Route, Step> _Route { get; private set; }
+
+        public long? RouteId { get { return _Route.OwnerId; } set { _Route.OwnerId = value; } }
+
+        public Route Route { get { return _Route.Owner; } set { _Route.Owner = value; } }
+    }
+
+    public class Mark : CustomEFObject, IComparable<Mark>
+    {
+        public Mark()
+        {
+            _Route = new EFOwnership<Route, Mark>(this, t => t.Route, t => t.Marks);
+        }
+
+        public string _Name { get; set; }
+
+        [NotMapped]
+        public string Name { get { return _Name; } set { SetValue(_Name, value, v => _Name = v); } }
+
+        public EFOwnership<Route, Mark> _Route { get; private set; }
+
+        public long? RouteId { get { return _Route.OwnerId; } set { _Route.OwnerId = value; } }
+
+        public Route Route { get { return _Route.Owner; } set { _Route.Owner = value; } }
+
+        public int CompareTo(Mark aOther)
+        {
+            return string.CompareOrdinal(_Name, aOther._Name);
+        }
+    }
+
+    public class Plate : CustomEFObject
+    {
+        public string _Size { get; set; }
+
+        public long? RouteId { get; set; }
+
+        public Route Route { get; set; }
+    }
+
+    public class SteelPlate : Plate
+    {
+        public string _Grade { get; set; }
+    }
+
+    public class Badge : CustomEFObject
+    {
+        public string _Text { get; set; }
+
+        public Route Route { get; set; }
+    }
+
     public class CallerContext : CoreContext
     {
         public CallerContext(string aNameOrConnectionString) : base(aNameOrConnectionString)
@@ -31,5 +129,13 @@ namespace EFCore.Tests
         }
 
         public DbSet<Gauge> _Gauges { get; set; }
+
+        public DbSet<Route> _Routes { get; set; }
+
+        protected override void OnModelCreating(DbModelBuilder aModelBuilder)
+        {
+            base.OnModelCreating(aModelBuilder);
+            aModelBuilder.Entity<Route>().HasOptional(t => t._Badge).WithRequired(t => t.Route);
+        }
     }
 }
