@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Entity;
+using EFCore.ValidationExt;
 
 namespace EFCore.Tests
 {
@@ -120,6 +123,25 @@ namespace EFCore.Tests
         public string _Text { get; set; }
 
         public Route Route { get; set; }
+    }
+
+    // A record validated by the library's attributes; Reach and Span are distances stored in metres.
+    public class Sample : CustomEFObject
+    {
+        [GreaterThan(0.0), DisplayName("Width"), Category("Size")]
+        public double Width { get; set; }
+
+        [GreaterThanOrEqual(1000.0, TestDatabase.DistanceDomain)]
+        public double Reach { get; set; }
+
+        [RangeAttributeExt(500, 2000, TestDatabase.DistanceDomain, true)]
+        public double Span { get; set; }
+
+        [ListIsEmpty]
+        public List<Step> Steps { get; set; } = new List<Step>();
+
+        [ValidateObject]
+        public UnitOfMeasure Unit { get; set; }
     }
 
     public class CallerContext : CoreContext

@@ -1,6 +1,7 @@
 using System;
 using System.Data.Entity;
 using System.IO;
+using System.Linq;
 using SqlServerStandIn;
 
 namespace EFCore.Tests
@@ -44,6 +45,19 @@ namespace EFCore.Tests
                     throw new InvalidOperationException("The test database was not saved.");
             }
             return lDb;
+        }
+
+        /// <summary>
+        /// Adds the unit system Kilometres, which shows Distance in km with precision 2.
+        /// </summary>
+        public static UnitSystem AddKilometreSystem(CoreContext aContext)
+        {
+            var lSystem = aContext.UnitSystems.Add();
+            lSystem.Name = "Kilometres";
+            var lDistance = lSystem.Domains.Single();
+            lDistance.UOM = aContext.Measures.Single().Units.Single(t => t.Symbol == "km");
+            lDistance.Precision = 2;
+            return lSystem;
         }
 
         public static UnitOfMeasure AddUnit(Measure aMeasure, string aName, string aSymbol, double aFactor)
