@@ -90,16 +90,22 @@ namespace EFCore
 				if (Entity == value)
 					return;
 				var oldValue = entity;
-				if (!loading)
-					OnEntityChanging(value);
-				entity = value;
-				if (!loading)
+				if (loading)
 				{
+					entity = value;
+					return;
+				}
+				// A caller's assignment is recorded in the owner's history, so undoing it restores
+				// both the reference and the id.
+				ModificationsStack.ChangeData(owner.Context != null ? owner.Context.Modifications : null, new ChangeLink<Entity1, Entity2>(this, oldValue), () =>
+				{
+					OnEntityChanging(value);
+					entity = value;
 					OnEntityChanged(oldValue);
 					// Keeps the id in step with the reference; a null entity clears it.
 					Id = entity != null ? (long?)entity.Id : null;
 					OnPropertyChanged("Entity");
-				}
+				});
 			}
 		}
 

@@ -331,12 +331,14 @@ namespace EFCore
         }
         public override void Undo()
         {
-            // A null old value restores an empty link and leaves Id unchanged.
+            // A null old value restores an empty link and clears Id.
             link.OnContextLoad(oldValue);
-            if (oldValue != null)
-            {
-                link.Id = oldValue.Id;
-            }
+            link.Id = oldValue != null ? (long?)oldValue.Id : null;
+        }
+
+        public override string ToString()
+        {
+            return string.Format(Properties.Resources.PropertyChanged_F1, typeof(Entity2).GetDisplayName());
         }
     }
 
@@ -392,11 +394,10 @@ namespace EFCore
                 var lProperties = lTypeInfo.GetProperties();
                 foreach (var lProperty in lProperties)
                 {
-                    // Returns instead of skipping the property. Every property after the first
-                    // interface-typed property is left untouched.
+                    // Interface-typed properties are skipped.
                     if (lProperty.PropertyType.IsInterface)
                     {
-                        return;
+                        continue;
                     }
 
                     // Handles only read-only list properties, and only when the list is loaded.

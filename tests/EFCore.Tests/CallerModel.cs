@@ -41,6 +41,9 @@ namespace EFCore.Tests
 
         public string _Name { get; set; }
 
+        [NotMapped]
+        public IEnumerable<Step> OpenSteps { get { return _Steps; } }
+
         public EFList<Route, Step> _Steps { get; private set; }
 
         [NotMapped]

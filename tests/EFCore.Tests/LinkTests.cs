@@ -1,5 +1,6 @@
 using System.Linq;
 using EFCore;
+using EFCore.Properties;
 using Xunit;
 
 namespace EFCore.Tests
@@ -46,6 +47,27 @@ namespace EFCore.Tests
                 var lEntry = lContext.UnitSystems.Add().Domains.Single();
                 Assert.Equal(new[] { "m", "km" }, lEntry.UOMLink.AvailableEntities.Select(t => t.Symbol));
                 Assert.Null(new DomainInUS().UOMLink.AvailableEntities);
+            }
+        }
+
+        [Fact]
+        public void LinkSetFromNoneAndUndoneStoresNone()
+        {
+            string lDb = TestDatabase.NewLengthDatabase();
+            using (var lContext = new CoreContext(lDb))
+            {
+                var lDistance = lContext.Domains.Single();
+                var lMetre = lDistance.SourceUOM;
+                lDistance.SourceUOM = null;
+                Assert.IsType<SuccessfullSave>(lContext.Save(true));
+                lDistance.SourceUOM = lMetre;
+                Assert.Equal(string.Format(Resources.PropertyChanged_F1, Resources.UnitOfMeasure), lContext.Modifications.Modifications.Single().Value);
+                lContext.Modifications.Undo();
+                Assert.IsType<SuccessfullSave>(lContext.Save(true));
+            }
+            using (var lContext = new CoreContext(lDb))
+            {
+                Assert.Null(lContext.Domains.Single().SourceUOM);
             }
         }
     }

@@ -8,7 +8,7 @@ namespace EFCore.Tests
 {
     public class ListTests
     {
-        private static string NewRouteDatabase()
+        internal static string NewRouteDatabase()
         {
             string lDb = TestDatabase.NewConnectionString();
             using (var lContext = new CallerContext(lDb))

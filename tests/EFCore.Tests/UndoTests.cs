@@ -99,5 +99,67 @@ namespace EFCore.Tests
                 }
             }
         }
+
+        private static void AssertKilometreEntry(string aDb)
+        {
+            using (var lContext = new CoreContext(aDb))
+            {
+                var lEntry = lContext.UnitSystems.Single().Domains.Single();
+                Assert.Equal("km", lEntry.UOM.Symbol);
+                Assert.Equal("Distance", lEntry.Domain.Name);
+            }
+        }
+
+        [Fact]
+        public void UndoneUnitChangeIsNotSaved()
+        {
+            string lDb = TestDatabase.NewLengthDatabase();
+            using (var lContext = new CoreContext(lDb))
+            {
+                TestDatabase.AddKilometreSystem(lContext);
+                Assert.IsType<SuccessfullSave>(lContext.Save(true));
+            }
+            using (var lContext = new CoreContext(lDb))
+            {
+                var lMetre = lContext.Measures.Single().Units.Single(t => t.Symbol == "m");
+                lContext.UnitSystems.Single().Domains.Single().UOM = lMetre;
+                Assert.Equal(string.Format(Resources.PropertyChanged_F1, Resources.UnitOfMeasure), lContext.Modifications.Modifications.Single().Value);
+                lContext.Modifications.Undo();
+                Assert.IsType<SuccessfullSave>(lContext.Save(true));
+            }
+            AssertKilometreEntry(lDb);
+        }
+
+        [Fact]
+        public void UndoneDeleteOfANewRecordKeepsItsLinks()
+        {
+            string lDb = TestDatabase.NewLengthDatabase();
+            using (var lContext = new CoreContext(lDb))
+            {
+                var lDomains = TestDatabase.AddKilometreSystem(lContext).Domains;
+                lDomains.Delete(lDomains.Single());
+                lContext.Modifications.Undo();
+                Assert.IsType<SuccessfullSave>(lContext.Save(true));
+            }
+            AssertKilometreEntry(lDb);
+        }
+
+        [Fact]
+        public void DeletedRecordWithAnInterfacePropertyDeletesItsChildren()
+        {
+            string lDb = ListTests.NewRouteDatabase();
+            using (var lContext = new CallerContext(lDb))
+            {
+                EFSet<Route> lRoutes = null;
+                lContext.GetEntities(ref lRoutes, lContext._Routes);
+                Assert.Equal(3, lRoutes.Single().Steps.Count);
+                lRoutes.Delete(lRoutes.Single());
+                Assert.IsType<SuccessfullSave>(lContext.Save(true));
+            }
+            using (var lContext = new CallerContext(lDb))
+            {
+                Assert.Empty(lContext.Set<Step>().ToList());
+            }
+        }
     }
 }
