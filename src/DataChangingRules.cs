@@ -93,8 +93,8 @@ namespace EFCore
         }
     }
     /// <summary>
-    /// Blocks editing or removing records whose _SystemId is above zero; other change types leave
-    /// lObject null and Handeled false.
+    /// Blocks editing, moving or removing records whose _SystemId is above zero; other change
+    /// types leave lObject null and Handeled false.
     /// </summary>
     public class ChangingSystemObject : DataChangingRule
     {
@@ -106,7 +106,8 @@ namespace EFCore
             CustomEFObject lObject = null;
             if (e.DataChangingType == DataChangingType.Changing)
             {
-                lObject = (e as ObjectChangingEventArgs).Object;
+                // A move in a list is a Changing event too, carried by ListChangingEventArgs.
+                lObject = e is ListChangingEventArgs ? (e as ListChangingEventArgs).Object : (e as ObjectChangingEventArgs).Object;
             }
             else if (e.DataChangingType == DataChangingType.Deleting)
             {

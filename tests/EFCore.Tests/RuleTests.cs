@@ -37,6 +37,18 @@ namespace EFCore.Tests
         }
 
         [Fact]
+        public void RecordWithoutSystemIdMovesUnderTheSystemRule()
+        {
+            using (var lContext = new CallerContext(ListTests.NewRouteDatabase()))
+            {
+                lContext.Rules.Add(new ChangingSystemObject());
+                var lSteps = lContext._Routes.Single().Steps;
+                lSteps.ChangePosition(lSteps[2], 1);
+                Assert.Equal(new[] { "c", "a", "b" }, lSteps.Select(t => t._Name));
+            }
+        }
+
+        [Fact]
         public void ReferencedUnitIsNotDeleted()
         {
             using (var lContext = new CoreContext(TestDatabase.NewLengthDatabase()))
