@@ -127,12 +127,14 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// A unique index violation becomes SQL Server's error 2601, a foreign key conflict error 547
-        /// naming the statement; anything else stays as it is.
+        /// naming the statement, a NOT NULL failure error 515 naming the column and table; anything
+        /// else stays as it is.
         /// </summary>
         private Exception ToSqlException(SqliteException aError)
         {
             int lNumber;
             string lMessage;
+            string lStatement = CommandText.TrimStart().Split(' ')[0].ToUpperInvariant();
             if (aError.SqliteExtendedErrorCode == 2067)
             {
                 lNumber = 2601;
@@ -141,7 +143,15 @@ namespace SqlServerStandIn
             else if (aError.SqliteExtendedErrorCode == 787)
             {
                 lNumber = 547;
-                lMessage = "The " + CommandText.TrimStart().Split(' ')[0].ToUpperInvariant() + " statement conflicted with a FOREIGN KEY constraint. " + aError.Message;
+                lMessage = "The " + lStatement + " statement conflicted with a FOREIGN KEY constraint. " + aError.Message;
+            }
+            else if (aError.SqliteExtendedErrorCode == 1299)
+            {
+                // SQLite names the column as "NOT NULL constraint failed: Table.Column".
+                var lColumn = Regex.Match(aError.Message, @"failed: ([^.]+)\.([^'\s]+)");
+                lNumber = 515;
+                lMessage = "Cannot insert the value NULL into column '" + lColumn.Groups[2].Value + "', table '" + lColumn.Groups[1].Value
+                    + "'; column does not allow nulls. " + lStatement + " fails.";
             }
             else
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Entity;
 using EFCore.ValidationExt;
@@ -147,6 +148,18 @@ namespace EFCore.Tests
         public UnitOfMeasure Unit { get; set; }
     }
 
+    // A record whose own check reads its code without testing for null.
+    public class Sensor : CustomEFObject, IValidatableObject
+    {
+        public string _Code { get; set; }
+
+        public IEnumerable<ValidationResult> Validate(ValidationContext aContext)
+        {
+            if (_Code.Length > 8)
+                yield return new ValidationResult("The code is too long.");
+        }
+    }
+
     public class CallerContext : CoreContext
     {
         public CallerContext(string aNameOrConnectionString) : base(aNameOrConnectionString)
@@ -156,6 +169,8 @@ namespace EFCore.Tests
         public DbSet<Gauge> _Gauges { get; set; }
 
         public DbSet<Route> _Routes { get; set; }
+
+        public DbSet<Sensor> _Sensors { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder aModelBuilder)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity.Infrastructure;
 using System.Linq;
 using EFCore;
 using EFCore.Properties;
@@ -53,10 +52,21 @@ namespace EFCore.Tests
         [Fact]
         public void ErrorNoHandlerKnowsIsRethrown()
         {
+            using (var lContext = new CallerContext(TestDatabase.NewConnectionString()))
+            {
+                lContext._Sensors.Add(new Sensor());
+                Assert.Throws<NullReferenceException>(() => lContext.Save(true));
+            }
+        }
+
+        [Fact]
+        public void DatabaseErrorWithoutItsOwnHandlerGivesItsNumber()
+        {
             using (var lContext = new CoreContext(TestDatabase.NewLengthDatabase()))
             {
                 lContext.Measures.Add();
-                Assert.Throws<DbUpdateException>(() => lContext.Save(true, false));
+                var lResult = Assert.IsType<FailedToSave>(lContext.Save(true, false));
+                Assert.StartsWith(string.Format(Resources.UnhandledErrorWhileSaving_F1, 515), Assert.Single(lResult.Errors).Message);
             }
         }
 
