@@ -322,8 +322,8 @@ namespace EFCore
                         if (lResult != null)
                         {
                             // The collection must expose Count and an Item indexer; only indexes
-                            // below Count are read.
-                            if ((int)lResult.GetType().GetProperty("Count").GetValue(lResult, null) > (int)lCounter)
+                            // from 0 to below Count are read.
+                            if ((int)lCounter >= 0 && (int)lResult.GetType().GetProperty("Count").GetValue(lResult, null) > (int)lCounter)
                             {
                                 lResult = lResult.GetType().GetProperty("Item").GetValue(lResult, new object[] { (int)lCounter });
                             }

@@ -164,17 +164,20 @@ namespace EFCore {
             // current unit system into the storage unit: display unit to base, then base to source
             // unit.
             Action lOnExecute = () => {
+                // The conversion works on a copy, so a second run starts again from the value
+                // passed in.
+                double lValue = aNewValue;
                 if (CoreContext.CurrentUnitSystem != null) {
                     // Unlike GetMeasured, no check is made here that the domain exists in the
                     // current unit system.
                     var lDomain = CoreContext.CurrentUnitSystem.Domains.FirstOrDefault(t => t._Domain._SystemId == aDomain);
                     //Измерения значения согласно системе исчислений.
-                    aNewValue = lDomain._UOM.ToBase(aNewValue);
+                    lValue = lDomain._UOM.ToBase(lValue);
                     //Пересчет измеренных значений в формат Базы Данных.
-                    aNewValue = lDomain._Domain.SourceUOM.FromBase(aNewValue);
+                    lValue = lDomain._Domain.SourceUOM.FromBase(lValue);
                 }
                 //Установка значения.
-                aSetter(aNewValue);
+                aSetter(lValue);
                 //Информирование подписчиков (для обновления привязок).
                 if (!notificationsLocked)
                     _PropertyChanged(lProperty);
@@ -544,6 +547,12 @@ namespace EFCore {
                             lProp.SetValue(this, lVal, null);
                         continue;
                     }
+                    //Бага в парсинге XMLConvert. при импорте записей со значением свойств равным 
+                    //максимально возможному |ystem.Double, тип теряеться.
+                    if (lProp.PropertyType.Equals(typeof(double)) && lNode.InnerText.Equals("1.79769313486232E+308")) {
+                        lProp.SetValue(this, double.MaxValue, null);
+                        continue;
+                    }
                     if (lProp.PropertyType.Equals(typeof(double))) {
                         lProp.SetValue(this, XmlConvert.ToDouble(lNode.InnerText), null);
                         continue;
@@ -576,12 +585,6 @@ namespace EFCore {
                     }
                     if (lProp.PropertyType.Equals(typeof(byte[]))) {
                         lProp.SetValue(this, Convert.FromBase64String(lNode.InnerText), null);
-                        continue;
-                    }
-                    //Бага в парсинге XMLConvert. при импорте записей со значением свойств равным 
-                    //максимально возможному |ystem.Double, тип теряеться.
-                    if (lProp.PropertyType.Equals(typeof(double)) && lNode.InnerText.Equals("1.79769313486232E+308")) {
-                        lProp.SetValue(this, double.MaxValue, null);
                         continue;
                     }
                     if (lProp.PropertyType.IsSubclassOfGeneric(typeof(EFList<,>)) ||
@@ -677,7 +680,7 @@ namespace EFCore {
             foreach (PropertyInfo lProperty in GetType().GetProperties()) {
                                 if (lProperty.PropertyType.IsInterface)
                 /*Свойство объявлено через интерфейс*/ continue;
-                                if (lProperty.PropertyType.IsSubclassOfGeneric(typeof (EFList<,>)) && lProperty.DeclaringType.GetProperty(lProperty.Name).CanWrite
+                                if (lProperty.PropertyType.IsSubclassOfGeneric(typeof (EFList<,>)) && !lProperty.DeclaringType.GetProperty(lProperty.Name).CanWrite
                     /*Свойство - коллекция реализована не в самом объекте*/ && aRecursive) {
                     IList lList = lProperty.GetValue(this, null) as IList;
                     for (int i = 0; i < lList.Count; i++) {

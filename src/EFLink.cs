@@ -102,8 +102,9 @@ namespace EFCore
 					OnEntityChanging(value);
 					entity = value;
 					OnEntityChanged(oldValue);
-					// Keeps the id in step with the reference; a null entity clears it.
-					Id = entity != null ? (long?)entity.Id : null;
+					// Keeps the id in step with the reference; a null entity clears it. The local id
+					// is stored as it is, so an import does not remap it as a source id.
+					id = entity != null ? (long?)entity.Id : null;
 					OnPropertyChanged("Entity");
 				});
 			}

@@ -318,7 +318,7 @@ namespace EFCore
 
 		public virtual bool SupportsSorting
 		{
-			get { return true; }
+			get { return false; }
 		}
 
 		#endregion
@@ -339,7 +339,7 @@ namespace EFCore
 				return;
 			Action lMethod = () =>
 			{
-                if (Owner.Context != null)
+                if (Owner.Context != null && Owner.Context.IsMapped(typeof(Entity2)))
                 {
                     Owner.Context.Set<Entity2>().Remove(aItem);                    
                 }
@@ -449,6 +449,9 @@ namespace EFCore
 				foreach (T lSourceItem in aDataSource)
 				{
 					Entity2 lNewItem = Add();
+					// A handler that cancels the add leaves this item out of the copy.
+					if (lNewItem == null)
+						continue;
 					lNewItem.ReadFrom(lSourceItem, aLinksSource);
 					if (aLinksSource != null)
 					{
@@ -533,7 +536,7 @@ namespace EFCore
 		
 		internal void Restore(CustomEFObject aObject, int aIndex)
 		{
-            if (Owner.Context != null)
+            if (Owner.Context != null && Owner.Context.IsMapped(typeof(Entity2)))
             {
                 // A nonzero Id means the row already exists, so the item is attached; a zero Id
                 // means a new item, so it is added again.
@@ -562,7 +565,7 @@ namespace EFCore
 		    {
 		        foreach (var lObject in aObjects)
 		        {
-		            if (Owner.Context != null)
+		            if (Owner.Context != null && Owner.Context.IsMapped(typeof(Entity2)))
 		            {
 		                if (lObject.Id != 0)
 		                {
@@ -598,10 +601,10 @@ namespace EFCore
 		internal void CancelAdding(CustomEFObject aObject)
 		{
 			int lIndex = IndexOf(aObject as Entity2);
-			if (lIndex >= 0)
+			if (lIndex >= 0 && Owner.Context.IsMapped(typeof(Entity2)))
 			{
-				// Only items still in the list are removed from the set. Owner.Context must not be
-				// null here.
+				// Only items still in the list are removed from the set, and only when the context
+				// maps their type. Owner.Context must not be null here.
 				Owner.Context.Set<Entity2>().Remove(aObject as Entity2);
 			}
             Remove(aObject as Entity2);

@@ -86,14 +86,15 @@ namespace EFCore
 				}
 				return owner;
 			}
-			// Setting Owner keeps OwnerId in step; null clears it.
+			// Setting Owner keeps OwnerId in step; null clears it. The local id is stored as it is,
+			// so an import does not remap it as a source id.
 			set
 			{
 				owner = value;
 				if (owner == null)
-					OwnerId = null;
+					ownerId = null;
 				else
-					OwnerId = owner.Id;
+					ownerId = owner.Id;
 			}
 		}
 

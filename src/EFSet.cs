@@ -183,7 +183,7 @@ namespace EFCore
 
     public bool IsSorted
     {
-      get { throw new NotImplementedException(); }
+      get { return false; }
     }
 
     public event ListChangedEventHandler ListChanged;
@@ -220,7 +220,7 @@ namespace EFCore
 
     public bool SupportsSorting
     {
-      get { return true; }
+      get { return false; }
     }
 
     #endregion

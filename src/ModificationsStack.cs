@@ -169,9 +169,9 @@ namespace EFCore
         }
 
         /// <summary>
-        /// Records aDataModification in aStack and then runs aModification. A null stack or an
-        /// inactive stack just runs the change. The modification's ToString becomes the alias only
-        /// when this call opens the group.
+        /// Records aDataModification in aStack and then runs aModification. With a null stack or an
+        /// inactive stack nothing is recorded: PreModification gets null and the change runs. The
+        /// modification's ToString becomes the alias only when this call opens the group.
         /// </summary>
         public static void ChangeData(ModificationsStack aStack, DataModification aDataModification, Action aModification)
         {
@@ -201,6 +201,10 @@ namespace EFCore
                     // throws, nothing is recorded, and the finally block still closes the group.
                     aDataModification.PreModification(aStack);
                     aStack.modifications.Add(aDataModification);
+                }
+                else
+                {
+                    aDataModification.PreModification(null);
                 }
 
                 aModification();

@@ -240,7 +240,7 @@ namespace EFCore
             {
                 var lObject = Entity(e);
                 var lMessage = e.InnerException.InnerException.Message.Contains("DELETE") ? Resources.ObjectIsUsed_F1 : Resources.ObjectReferToRemoved_F1;
-                errors.Add(new SavingError { Message = string.Format(lMessage, lObject.GetType().GetDisplayName()) });
+                errors.Add(new SavingError { Message = string.Format(lMessage, lObject != null ? lObject.GetType().GetDisplayName() : Resources.Unknown) });
                 return false;
             }
             return null;

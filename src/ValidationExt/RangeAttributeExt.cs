@@ -38,9 +38,10 @@ namespace EFCore.ValidationExt {
 					else
 						return new ValidationResult(string.Format(Properties.Resources.ValueMustBeGreaterThanAndLessThan, lMin, lMax), new string[] { validationContext.MemberName });
 			}
-			// Objects that are not CustomEFObject fall back to the base check, with no range
-			// applied.
-			return base.IsValid(value, validationContext);
+			// Objects that are not CustomEFObject are checked against the bounds as given.
+			if (excludeMinMax ? (val > min && val < max) : (val >= min && val <= max))
+				return null;
+			return new ValidationResult(string.Format(Properties.Resources.ValueMustBeGreaterThanAndLessThan, min, max), new string[] { validationContext.MemberName });
 		}
         }
 }

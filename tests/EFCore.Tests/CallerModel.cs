@@ -38,6 +38,7 @@ namespace EFCore.Tests
             _Marks = new EFList<Route, Mark>(this, t => t._Marks, (c, o) => c.Route = o);
             _Plate = new EFSingleChild<Route, Plate>(this, t => t._Plate, (c, o) => c.Route = o, false);
             Badge = new EFOneToOne<Route, Badge>(this, t => t._Badge, (c, o) => c.Route = o);
+            _Notes = new EFList<Route, Note>(this, t => t._Notes, null);
         }
 
         public string _Name { get; set; }
@@ -61,6 +62,13 @@ namespace EFCore.Tests
         public EFOneToOne<Route, Badge> Badge { get; private set; }
 
         public Badge _Badge { get { return Badge.Child; } set { Badge.Child = value; } }
+
+        // A list of a type the context does not map.
+        [NotMapped]
+        public EFList<Route, Note> _Notes { get; private set; }
+
+        [NotMapped]
+        public EFList<Route, Note> Notes { get { _Notes.LoadData(); return _Notes; } }
     }
 
     public class Step : CustomEFObject, IPositional
@@ -82,6 +90,13 @@ namespace EFCore.Tests
         public long? RouteId { get { return _Route.OwnerId; } set { _Route.OwnerId = value; } }
 
         public Route Route { get { return _Route.Owner; } set { _Route.Owner = value; } }
+
+        public int DeletingCalls;
+
+        protected override void OnDeleting()
+        {
+            DeletingCalls++;
+        }
     }
 
     public class Mark : CustomEFObject, IComparable<Mark>
@@ -129,6 +144,29 @@ namespace EFCore.Tests
         public Route Route { get; set; }
     }
 
+    public class Note : CustomEFObject
+    {
+        public string _Text { get; set; }
+    }
+
+    // An object kept outside any context whose owned list has no writable property.
+    public class Folder : CustomEFObject
+    {
+        public Folder()
+        {
+            Notes = new EFList<Folder, Note>(this, t => t.Notes, null);
+        }
+
+        public EFList<Folder, Note> Notes { get; }
+    }
+
+    // A plain object, not a CustomEFObject, checked by the library's range attribute.
+    public class Beam
+    {
+        [RangeAttributeExt(500, 2000, TestDatabase.DistanceDomain, true)]
+        public double Span { get; set; }
+    }
+
     // A record validated by the library's attributes; Reach and Span are distances stored in metres.
     public class Sample : CustomEFObject
     {
@@ -160,6 +198,12 @@ namespace EFCore.Tests
         }
     }
 
+    // A record linked to many gauges through a join table.
+    public class Sticker : CustomEFObject
+    {
+        public List<Gauge> Gauges { get; set; } = new List<Gauge>();
+    }
+
     public class CallerContext : CoreContext
     {
         public CallerContext(string aNameOrConnectionString) : base(aNameOrConnectionString)
@@ -172,10 +216,13 @@ namespace EFCore.Tests
 
         public DbSet<Sensor> _Sensors { get; set; }
 
+        public DbSet<Sticker> _Stickers { get; set; }
+
         protected override void OnModelCreating(DbModelBuilder aModelBuilder)
         {
             base.OnModelCreating(aModelBuilder);
             aModelBuilder.Entity<Route>().HasOptional(t => t._Badge).WithRequired(t => t.Route);
+            aModelBuilder.Entity<Sticker>().HasMany(t => t.Gauges).WithMany();
         }
     }
 }

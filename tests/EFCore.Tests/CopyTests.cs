@@ -8,6 +8,14 @@ namespace EFCore.Tests
 {
     public class CopyTests
     {
+        private class AddingRefused : DataChangingRule
+        {
+            public override void Handle(CoreContext aContext, DataChangingEventArgs e)
+            {
+                e.Handeled = e.DataChangingType == DataChangingType.Adding;
+            }
+        }
+
         [Fact]
         public void MeasureIsCopiedWithItsOwnUnits()
         {
@@ -22,6 +30,19 @@ namespace EFCore.Tests
                 Assert.Equal(lLength.Units.Select(t => t.Name + t.Symbol + t.Factor_B + t._Base), lCopy.Units.Select(t => t.Name + t.Symbol + t.Factor_B + t._Base));
                 Assert.All(lCopy.Units, t => Assert.Same(lCopy, t.Measure));
                 Assert.Empty(lCopy.Units.Intersect(lLength.Units));
+            }
+        }
+
+        [Fact]
+        public void CopyIntoAListThatRefusesAddsLeavesItEmpty()
+        {
+            using (var lContext = new CoreContext(TestDatabase.NewLengthDatabase()))
+            {
+                var lLength = lContext.Measures.Single();
+                var lCopy = lContext.Measures.Add();
+                lContext.Rules.Add(new AddingRefused());
+                lCopy.Units.ReadFromT(lLength.Units.ToList(), null);
+                Assert.Empty(lCopy.Units);
             }
         }
 

@@ -38,7 +38,38 @@ namespace EFCore.Tests
                 Assert.Equal("b", lRoute.Steps.Next(lRoute.Steps[0])._Name);
                 Assert.Equal("a", lRoute.Steps.Previous(lRoute.Steps[1])._Name);
                 Assert.Null(lRoute.Steps.Previous(lRoute.Steps[0]));
+                Assert.False(((IBindingList)lRoute.Steps).SupportsSorting);
             }
+        }
+
+        [Fact]
+        public void ChildrenOfAnUnmappedTypeAreDeletedAndBroughtBack()
+        {
+            using (var lContext = new CallerContext(TestDatabase.NewConnectionString()))
+            {
+                var lRoute = new Route();
+                lContext._Routes.Add(lRoute);
+                var lNote = lRoute.Notes.Add();
+                lRoute.Notes.DeleteAll();
+                lContext.Modifications.Undo();
+                lRoute.Notes.Delete(lNote);
+                Assert.Empty(lRoute.Notes);
+                lContext.Modifications.Undo();
+                Assert.Equal(new[] { lNote }, lRoute.Notes);
+                lContext.Modifications.Undo();
+                Assert.Empty(lRoute.Notes);
+            }
+        }
+
+        [Fact]
+        public void RecursiveNotificationRefreshesTheItemsOfAReadOnlyList()
+        {
+            var lFolder = new Folder();
+            var lNote = lFolder.Notes.Add();
+            var lEvents = new List<string>();
+            lNote.PropertyChanged += (s, e) => lEvents.Add(e.PropertyName);
+            lFolder.NotifyThatPropertiesChanged(true);
+            Assert.Equal(new[] { string.Empty }, lEvents);
         }
 
         [Fact]

@@ -16,6 +16,8 @@ namespace EFCore.Tests
                 ((Measure)((IBindingList)lContext.Measures).AddNew())._Name = "Mass";
                 lContext.Measures.Attach(new Measure { _Name = "Time" });
                 lContext.Domains.Delete(lContext.Domains.Single());
+                Assert.False(((IBindingList)lContext.Measures).SupportsSorting);
+                Assert.False(((IBindingList)lContext.Measures).IsSorted);
                 Assert.IsType<SuccessfullSave>(lContext.Save(true));
             }
             using (var lContext = new CoreContext(lDb))

@@ -72,6 +72,23 @@ namespace EFCore.Tests
         }
 
         [Fact]
+        public void OnDeletingRunsWithoutAHistory()
+        {
+            var lRoute = new Route();
+            var lLoose = lRoute.Steps.Add();
+            lRoute.Steps.Delete(lLoose);
+            Assert.Equal(1, lLoose.DeletingCalls);
+            using (var lContext = new CallerContext(ListTests.NewRouteDatabase()))
+            {
+                lContext.Modifications.Active = false;
+                var lSteps = lContext._Routes.Single().Steps;
+                var lStep = lSteps[0];
+                lSteps.Delete(lStep);
+                Assert.Equal(1, lStep.DeletingCalls);
+            }
+        }
+
+        [Fact]
         public void UndoIsAnnouncedInPairsAndTheUIHandlerIsCalled()
         {
             using (var lContext = new CoreContext(TestDatabase.NewLengthDatabase()))

@@ -60,6 +60,17 @@ namespace EFCore.Tests
         }
 
         [Fact]
+        public void RangeHoldsForAnObjectOutsideTheLibrary()
+        {
+            var lBeam = new Beam { Span = 2500 };
+            var lResults = new List<ValidationResult>();
+            Assert.False(Validator.TryValidateObject(lBeam, new ValidationContext(lBeam), lResults, true));
+            Assert.Equal(string.Format(Resources.ValueMustBeGreaterThanAndLessThan, 500, 2000), lResults.Single().ErrorMessage);
+            lBeam.Span = 1000;
+            Assert.True(Validator.TryValidateObject(lBeam, new ValidationContext(lBeam), lResults, true));
+        }
+
+        [Fact]
         public void LimitsOfADistanceAreConvertedToTheCurrentUnitSystem()
         {
             using (var lContext = new CoreContext(TestDatabase.NewLengthDatabase()))
