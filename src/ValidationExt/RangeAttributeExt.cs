@@ -18,30 +18,24 @@ namespace EFCore.ValidationExt {
 
 		protected override ValidationResult IsValid(object value, ValidationContext validationContext) {
 			double val = Convert.ToDouble(value);
-			if (validationContext.ObjectInstance is EFCore.CustomEFObject) {
-				var obj = validationContext.ObjectInstance as EFCore.CustomEFObject;
-				// A domainId of -1 uses the raw bounds; otherwise both bounds are converted
-				// through GetMeasured before comparing.
-				var lMin = (domainId != -1) ? obj.GetMeasured(min, domainId) : min;
-				var lMax = (domainId != -1) ? obj.GetMeasured(max, domainId) : max;
+			var obj = validationContext.ObjectInstance as EFCore.CustomEFObject;
+			// A domainId of -1, or an object that is not a CustomEFObject, uses the raw bounds;
+			// otherwise both bounds are converted through GetMeasured before comparing.
+			var lMin = (domainId != -1 && obj != null) ? obj.GetMeasured(min, domainId) : min;
+			var lMax = (domainId != -1 && obj != null) ? obj.GetMeasured(max, domainId) : max;
 
-				// When excludeMinMax is true the endpoints fail, so with bounds 0 and 10 a value
-				// of 0 is rejected; otherwise 0 passes.
-				if (excludeMinMax)
-					if (val > lMin && val < lMax)
-						return null;
-					else
-						return new ValidationResult(string.Format(Properties.Resources.ValueMustBeGreaterThanAndLessThan, lMin, lMax), new string[] { validationContext.MemberName });
+			// When excludeMinMax is true the endpoints fail, so with bounds 0 and 10 a value
+			// of 0 is rejected; otherwise 0 passes.
+			if (excludeMinMax)
+				if (val > lMin && val < lMax)
+					return null;
 				else
-					if (val >= lMin && val <= lMax)
-						return null;
-					else
-						return new ValidationResult(string.Format(Properties.Resources.ValueMustBeGreaterThanAndLessThan, lMin, lMax), new string[] { validationContext.MemberName });
-			}
-			// Objects that are not CustomEFObject are checked against the bounds as given.
-			if (excludeMinMax ? (val > min && val < max) : (val >= min && val <= max))
-				return null;
-			return new ValidationResult(string.Format(Properties.Resources.ValueMustBeGreaterThanAndLessThan, min, max), new string[] { validationContext.MemberName });
+					return new ValidationResult(string.Format(Properties.Resources.ValueMustBeGreaterThanAndLessThan, lMin, lMax), new string[] { validationContext.MemberName });
+			else
+				if (val >= lMin && val <= lMax)
+					return null;
+				else
+					return new ValidationResult(string.Format(Properties.Resources.ValueMustBeGreaterThanAndLessThan, lMin, lMax), new string[] { validationContext.MemberName });
 		}
         }
 }
