@@ -230,29 +230,29 @@ namespace EFCore
                 var lSource = CustomEFObject.Read(lNode, lResult);
                 CustomEFObject lTargetFromSource = null;
                 IEnumerable<CustomEFObject> lApplicants = null;
-                CustomEFObject lForDependetParent = null;
+                CustomEFObject lForDependentParent = null;
 
-                var lownership = lSource.GetType().GetProperties().FirstOrDefault(t => t.PropertyType.IsSubclassOfGeneric(typeof(EFOwnership<,>)));
-                if (lownership == null)
+                var lOwnership = lSource.GetType().GetProperties().FirstOrDefault(t => t.PropertyType.IsSubclassOfGeneric(typeof(EFOwnership<,>)));
+                if (lOwnership == null)
                 {
                     aContext.Set(lSource.GetType()).Load();
                     lApplicants = aContext.Set(lSource.GetType()).Local.Cast<CustomEFObject>();
                 }
                 else
                 {
-                    var lParentOwnership = lownership.GetValue(lSource, null);
+                    var lParentOwnership = lOwnership.GetValue(lSource, null);
                     var lParent = lParentOwnership.GetType().GetProperty("Owner").GetValue(lParentOwnership, null) as CustomEFObject;
                     // GetMatched throws when the owner has no entry in Resolver, so an owner's
                     // node must come before its children's nodes in the document.
-                    lForDependetParent = lResult.GetMatched(lParent);
-                    lApplicants = lParentOwnership.GetType().GetMethod("GetList", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(lParentOwnership, new object[] { lForDependetParent }) as IEnumerable<CustomEFObject>;
+                    lForDependentParent = lResult.GetMatched(lParent);
+                    lApplicants = lParentOwnership.GetType().GetMethod("GetList", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(lParentOwnership, new object[] { lForDependentParent }) as IEnumerable<CustomEFObject>;
                 }
 
                 List<CustomEFObject> lPossTargets = null;
 
                 // An owner with Id 0 was created during this import, so none of its existing
                 // children can match. An empty list sends the record straight to creation.
-                if (lForDependetParent != null && lForDependetParent.Id == 0)
+                if (lForDependentParent != null && lForDependentParent.Id == 0)
                     lPossTargets = new List<CustomEFObject>();
                 else
                     lPossTargets = lApplicants.Where(t => !lResult.IsMatched(t) && lSource.AllowToMatch(t, lResult)).ToList();
@@ -281,7 +281,7 @@ namespace EFCore
 
                 if (lTargetFromSource == null)
                 {
-                    if (lownership == null)
+                    if (lOwnership == null)
                     {
                         lTargetFromSource = Activator.CreateInstance(lSource.GetType()) as CustomEFObject;
                         aContext.Set(lSource.GetType()).Add(lTargetFromSource);

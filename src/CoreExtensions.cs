@@ -49,9 +49,9 @@ namespace EFCore
             T result = null;
             foreach (T item in aSource)
             {
-                double lCurrrMin = aSelector(item);
+                double lCurrent = aSelector(item);
 
-                if (Math.Abs(aValue - lCurrrMin) < lMin) { result = item; lMin = Math.Abs(aValue - lCurrrMin); }
+                if (Math.Abs(aValue - lCurrent) < lMin) { result = item; lMin = Math.Abs(aValue - lCurrent); }
             }
             return result;
         }

@@ -235,9 +235,9 @@ namespace EFCore {
                     if (lResult == null) { //Если результат не содержит информации о неодходимом свойстве об ошибке.
                         lResult = lFailedChecks.FirstOrDefault();
                         //Определение свойства результата проверки.
-                        var lPropPab = GetType().GetProperty(lResult.MemberNames.FirstOrDefault());
-                        if (lPropPab != null)
-                            return $"{lPropPab.GetDisplayName()}: {lResult.ErrorMessage}";
+                        var lProperty = GetType().GetProperty(lResult.MemberNames.FirstOrDefault());
+                        if (lProperty != null)
+                            return $"{lProperty.GetDisplayName()}: {lResult.ErrorMessage}";
                     }
                     return lResult.ErrorMessage;
                 }
@@ -495,10 +495,10 @@ namespace EFCore {
                 }
                 //Save complex properties
                 if (lProp.PropertyType.IsSubclassOf(typeof(CustomEFObject)) && lProp.PropertyType.IsComplex()) {
-                    var iif = lProp.GetValue(this, null) as CustomEFObject;
+                    var lComplex = lProp.GetValue(this, null) as CustomEFObject;
                     var lPropertyElement = aElement.OwnerDocument.CreateElement(lProp.Name);
                     aElement.AppendChild(lPropertyElement);
-                    iif.Write(lPropertyElement, false);
+                    lComplex.Write(lPropertyElement, false);
                 }
                 if ((lProp.PropertyType.IsSubclassOfGeneric(typeof(EFList<,>)) ||
                     lProp.PropertyType.IsSubclassOfGeneric(typeof(EFSingleChild<,>))) &&
@@ -696,9 +696,9 @@ namespace EFCore {
                     if (lProperty.PropertyType.IsSubclassOfGeneric(typeof(EFSingleChild<,>))) {
                         //Одно уникально подчененное свойство
                         if (aRecursive) {
-                            var lProp = lProperty.GetValue(this, null);
-                            if ((lProp as IList).Count > 0) {
-                                (((lProp as IList)[0]) as CustomEFObject).NotifyThatPropertiesChanged(aRecursive);
+                            var lSingleChild = lProperty.GetValue(this, null);
+                            if ((lSingleChild as IList).Count > 0) {
+                                (((lSingleChild as IList)[0]) as CustomEFObject).NotifyThatPropertiesChanged(aRecursive);
                             }
                         }
                     } else if (!lProperty.PropertyType.IsSubclassOfGeneric(typeof(EFOneToOne<,>))
@@ -751,8 +751,8 @@ namespace EFCore {
                 || aProperty.DeclaringType.GetProperty(aProperty.Name).GetAccessors(true)
                             .Any(
                                 t => t.IsPrivate && t.ReturnType.Equals(typeof(void))))) {
-                var lProp = aProperty.GetValue(this, null) as CustomEFObject;
-                lProp.Reset();
+                var lComplex = aProperty.GetValue(this, null) as CustomEFObject;
+                lComplex.Reset();
             } else if (aProperty.Name.IndexOf('_') == 0 && aProperty.Name.IndexOf("Id") != (aProperty.Name.Length - 2)) {
                 //Закрытое от внешнего доступа свойство
                 //Установить свойство в null

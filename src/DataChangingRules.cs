@@ -31,18 +31,18 @@ namespace EFCore
             ListChangingEventArgs le = e as ListChangingEventArgs;
 
             //Check DB relationships
-            foreach (IRelatedEnd lref in ((IObjectContextAdapter)aContext).ObjectContext.ObjectStateManager.GetObjectStateEntry(le.Object).RelationshipManager.GetAllRelatedEnds())
+            foreach (IRelatedEnd lRelatedEnd in ((IObjectContextAdapter)aContext).ObjectContext.ObjectStateManager.GetObjectStateEntry(le.Object).RelationshipManager.GetAllRelatedEnds())
             {
                 // Only collection ends are checked, i.e. the one side of one-to-many where this
                 // object is the principal.
-                if (lref is IListSource)
+                if (lRelatedEnd is IListSource)
                 {
                     //its one to many
-                    RelationshipEndMember lRelationOwnerEnd = (((AssociationType)lref.RelationshipSet.ElementType).Constraint.FromRole);
+                    RelationshipEndMember lRelationOwnerEnd = (((AssociationType)lRelatedEnd.RelationshipSet.ElementType).Constraint.FromRole);
                     if (((EdmType)((RefType)((EdmMember)lRelationOwnerEnd).TypeUsage.EdmType).ElementType).Name.Equals(le.Object.GetType().Name) && lRelationOwnerEnd.DeleteBehavior == OperationAction.None)
                     {
                         //cancel operation
-                        if (!((lref as System.Collections.IEnumerable).IsEmpty()))
+                        if (!((lRelatedEnd as System.Collections.IEnumerable).IsEmpty()))
                         {
                             e.Handeled = true;
                             if(e.Handeled)
@@ -77,10 +77,10 @@ namespace EFCore
                                                                                                     && (t.Constraint.FromRole as AssociationEndMember).DeleteBehavior == OperationAction.None
                                                                                                     && (t.Constraint.FromRole as AssociationEndMember).GetEntityType().FullName == lType.FullName);
                     var typeMap = (lSpace.GetItemCollection(DataSpace.OSpace) as ObjectItemCollection);
-                    foreach (AssociationType lassociation in lCollection)
+                    foreach (AssociationType lAssociation in lCollection)
                     {
-                        Type lRefType = typeMap.GetClrType(lSpace.GetObjectSpaceType(((RelationshipEndMember)lassociation.AssociationEndMembers[0]).GetEntityType()));
-                        PropertyInfo lProp = ((lassociation as RelationshipType).RelationshipEndMembers[0].MetadataProperties.FirstOrDefault(t => t.Name == "ClrPropertyInfo").Value as PropertyInfo);
+                        Type lRefType = typeMap.GetClrType(lSpace.GetObjectSpaceType(((RelationshipEndMember)lAssociation.AssociationEndMembers[0]).GetEntityType()));
+                        PropertyInfo lProp = ((lAssociation as RelationshipType).RelationshipEndMembers[0].MetadataProperties.FirstOrDefault(t => t.Name == "ClrPropertyInfo").Value as PropertyInfo);
                         //cancel operation
                         e.Handeled = lContext.Set(lRefType).Local.Cast<CustomEFObject>().Any(t => lProp.GetValue(t, null) == lObject);
                         if (e.Handeled)
@@ -162,11 +162,11 @@ namespace EFCore
             }
 
             // Check DB relationships
-            foreach (IRelatedEnd lref in ((IObjectContextAdapter)aContext).ObjectContext.ObjectStateManager.GetObjectStateEntry(le.Object).RelationshipManager.GetAllRelatedEnds())
+            foreach (IRelatedEnd lRelatedEnd in ((IObjectContextAdapter)aContext).ObjectContext.ObjectStateManager.GetObjectStateEntry(le.Object).RelationshipManager.GetAllRelatedEnds())
             {
-                if (lref is IListSource && ((lref.RelationshipSet.ElementType as AssociationType).Constraint.FromRole.TypeUsage.EdmType as RefType).ElementType.Name.Equals(le.Object.GetType().Name))
+                if (lRelatedEnd is IListSource && ((lRelatedEnd.RelationshipSet.ElementType as AssociationType).Constraint.FromRole.TypeUsage.EdmType as RefType).ElementType.Name.Equals(le.Object.GetType().Name))
                 {
-                    if (!((lref as System.Collections.IEnumerable).IsEmpty()))
+                    if (!((lRelatedEnd as System.Collections.IEnumerable).IsEmpty()))
                     {
                         //cancel operation
                         e.Handeled = true;
@@ -198,10 +198,10 @@ namespace EFCore
                                                                                                     && t.Constraint.FromRole is AssociationEndMember
                                                                                                     && (t.Constraint.FromRole as AssociationEndMember).GetEntityType().FullName == lType.FullName);
                     var typeMap = (lSpace.GetItemCollection(DataSpace.OSpace) as ObjectItemCollection);
-                    foreach (AssociationType lassociation in lCollection)
+                    foreach (AssociationType lAssociation in lCollection)
                     {
-                        Type lRefType = typeMap.GetClrType(lSpace.GetObjectSpaceType(((RelationshipEndMember)lassociation.AssociationEndMembers[0]).GetEntityType()));
-                        PropertyInfo lProp = ((lassociation as RelationshipType).RelationshipEndMembers[0].MetadataProperties.FirstOrDefault(t => t.Name == "ClrPropertyInfo").Value as PropertyInfo);
+                        Type lRefType = typeMap.GetClrType(lSpace.GetObjectSpaceType(((RelationshipEndMember)lAssociation.AssociationEndMembers[0]).GetEntityType()));
+                        PropertyInfo lProp = ((lAssociation as RelationshipType).RelationshipEndMembers[0].MetadataProperties.FirstOrDefault(t => t.Name == "ClrPropertyInfo").Value as PropertyInfo);
                         //cancel operation
                         e.Handeled = lContext.Set(lRefType).Local.Cast<CustomEFObject>().Any(t => lProp.GetValue(t, null) == lObject);
                         if (e.Handeled)

@@ -26,13 +26,13 @@ namespace EFCore
 
         public Dictionary<CustomEFObject, CustomEFObject> Resolver { get; private set; }
 
-        public void Match(CustomEFObject aSorce, CustomEFObject aTarget)
+        public void Match(CustomEFObject aSource, CustomEFObject aTarget)
         {
             // A repeated source overwrites its earlier target instead of throwing.
-            if (Resolver.ContainsKey(aSorce))
-                Resolver[aSorce] = aTarget;
+            if (Resolver.ContainsKey(aSource))
+                Resolver[aSource] = aTarget;
             else
-                Resolver.Add(aSorce, aTarget);
+                Resolver.Add(aSource, aTarget);
         }
 
         public bool IsMatched(CustomEFObject aTarget)

@@ -217,8 +217,8 @@ namespace EFCore
                 {
                     var lConstraints = lObject.Context.GetUniqueIndexes(lObject.GetType());
                     // Lists each unique-index property and its value. Example: "Name: A; Code: 1".
-                    var lErrortSTR = string.Join("; ", lConstraints.Select(t => string.Format("{0}: {1}", t.Name, t.GetValue(lObject, null))));
-                    errors.Add(new SavingError { Message = string.Format(Resources.AlreadyExist_F2, lObject.GetType().GetDisplayName(), lErrortSTR) });
+                    var lErrorText = string.Join("; ", lConstraints.Select(t => string.Format("{0}: {1}", t.Name, t.GetValue(lObject, null))));
+                    errors.Add(new SavingError { Message = string.Format(Resources.AlreadyExist_F2, lObject.GetType().GetDisplayName(), lErrorText) });
                 }
                 else
                 {

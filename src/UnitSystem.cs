@@ -14,12 +14,12 @@ namespace EFCore
   [DisplayNameRes(typeof(Properties.Resources), "UnitSystem")]
   public class UnitSystem : CustomEFObject
   {
-    private static Expression<Func<UnitSystem, ICollection<DomainInUS>>> unitsProperty = t => t._Domains;
+    private static Expression<Func<UnitSystem, ICollection<DomainInUS>>> domainsProperty = t => t._Domains;
     
     public UnitSystem()
       : base()
     {
-      _Domains = new USDomains(this, unitsProperty, (t, v) => t.UnitSystem = v);
+      _Domains = new USDomains(this, domainsProperty, (t, v) => t.UnitSystem = v);
     }
     
     [Browsable(false), MaxLength(450), Required, Index("IX_UnitSystem_Name", IsUnique = true)]
