@@ -207,7 +207,6 @@ namespace EFCore
 
         public static ImportContext Import(XmlDocument aDataSource, DbContext aContext, Func<CustomEFObject, IEnumerable<CustomEFObject>, ImportContext, Func<String>, CustomEFObject> aObjectsMatcher, Action<int> aProgress, Func<bool> aCancel, Action<CustomEFObject> OnNew)
         {
-            XmlDocument lDataSource = aDataSource;
             ImportContext lResult = new ImportContext(aContext);
 
             String lMessage = String.Empty;
@@ -218,7 +217,7 @@ namespace EFCore
                 throw new ApplicationException(lMessage);
 
             int lPrQuanta = 0, lProcessed = 0;
-            foreach (XmlElement lNode in lDataSource.DocumentElement.ChildNodes)
+            foreach (XmlElement lNode in aDataSource.DocumentElement.ChildNodes)
             {
                 if (aCancel != null)
                 {
@@ -315,12 +314,12 @@ namespace EFCore
                 lProcessed++;
                 // Progress is reported only when the whole percent grows. With 250 nodes, the
                 // percent moves from 0 to 1 only at the third node, so most nodes report nothing.
-                if (lProcessed * 100 / lDataSource.DocumentElement.ChildNodes.Count > lPrQuanta)
+                if (lProcessed * 100 / aDataSource.DocumentElement.ChildNodes.Count > lPrQuanta)
                 {
                     if (aProgress != null)
-                        aProgress(lProcessed * 100 / lDataSource.DocumentElement.ChildNodes.Count);
+                        aProgress(lProcessed * 100 / aDataSource.DocumentElement.ChildNodes.Count);
 
-                    lPrQuanta = lProcessed * 100 / lDataSource.DocumentElement.ChildNodes.Count;
+                    lPrQuanta = lProcessed * 100 / aDataSource.DocumentElement.ChildNodes.Count;
                 }
             }
 

@@ -301,7 +301,7 @@ namespace EFCore
         {
             if (!string.IsNullOrEmpty(aPath))
             {
-                string[] lPaths = aPath.ToString().Split('.');
+                string[] lPaths = aPath.Split('.');
                 object lResult = aObject;
 
                 foreach (string path in lPaths)
@@ -312,8 +312,7 @@ namespace EFCore
                     {
                         // The index text between the brackets must be an integer or Convert
                         // throws.
-                        object lCounter = path.Substring(path.IndexOf("[") + 1, path.IndexOf("]") - path.IndexOf("[") - 1);
-                        lCounter = Convert.ToInt32(lCounter);
+                        int lCounter = Convert.ToInt32(path.Substring(path.IndexOf("[") + 1, path.IndexOf("]") - path.IndexOf("[") - 1));
                         string lPropName = path.Substring(0, path.IndexOf("["));
 
                         PropertyInfo lProp = lResult.GetType().GetProperty(lPropName);
@@ -323,9 +322,9 @@ namespace EFCore
                         {
                             // The collection must expose Count and an Item indexer; only indexes
                             // from 0 to below Count are read.
-                            if ((int)lCounter >= 0 && (int)lResult.GetType().GetProperty("Count").GetValue(lResult, null) > (int)lCounter)
+                            if (lCounter >= 0 && (int)lResult.GetType().GetProperty("Count").GetValue(lResult, null) > lCounter)
                             {
-                                lResult = lResult.GetType().GetProperty("Item").GetValue(lResult, new object[] { (int)lCounter });
+                                lResult = lResult.GetType().GetProperty("Item").GetValue(lResult, new object[] { lCounter });
                             }
                             else
                             {

@@ -783,7 +783,7 @@ namespace EFCore {
         /// Forwards the complex part's changes as a change of the property that holds it.
         /// </summary>
         protected T InitializeComplex<T>(T aEntity) where T : CustomEFObject {
-            (aEntity as CustomEFObject).PropertyChanged += ComplexTypeChanged;
+            aEntity.PropertyChanged += ComplexTypeChanged;
             return aEntity;
         }
 

@@ -39,16 +39,13 @@ namespace EFCore
                 {
                     //its one to many
                     RelationshipEndMember lRelationOwnerEnd = (((AssociationType)lRelatedEnd.RelationshipSet.ElementType).Constraint.FromRole);
-                    if (((EdmType)((RefType)((EdmMember)lRelationOwnerEnd).TypeUsage.EdmType).ElementType).Name.Equals(le.Object.GetType().Name) && lRelationOwnerEnd.DeleteBehavior == OperationAction.None)
+                    if (((RefType)lRelationOwnerEnd.TypeUsage.EdmType).ElementType.Name.Equals(le.Object.GetType().Name) && lRelationOwnerEnd.DeleteBehavior == OperationAction.None)
                     {
                         //cancel operation
                         if (!((lRelatedEnd as System.Collections.IEnumerable).IsEmpty()))
                         {
                             e.Handeled = true;
-                            if(e.Handeled)
-                            {
-                                return;
-                            }
+                            return;
                         }
                     }
                 }
@@ -79,8 +76,8 @@ namespace EFCore
                     var typeMap = (lSpace.GetItemCollection(DataSpace.OSpace) as ObjectItemCollection);
                     foreach (AssociationType lAssociation in lCollection)
                     {
-                        Type lRefType = typeMap.GetClrType(lSpace.GetObjectSpaceType(((RelationshipEndMember)lAssociation.AssociationEndMembers[0]).GetEntityType()));
-                        PropertyInfo lProp = ((lAssociation as RelationshipType).RelationshipEndMembers[0].MetadataProperties.FirstOrDefault(t => t.Name == "ClrPropertyInfo").Value as PropertyInfo);
+                        Type lRefType = typeMap.GetClrType(lSpace.GetObjectSpaceType(lAssociation.AssociationEndMembers[0].GetEntityType()));
+                        PropertyInfo lProp = lAssociation.RelationshipEndMembers[0].MetadataProperties.FirstOrDefault(t => t.Name == "ClrPropertyInfo").Value as PropertyInfo;
                         //cancel operation
                         e.Handeled = lContext.Set(lRefType).Local.Cast<CustomEFObject>().Any(t => lProp.GetValue(t, null) == lObject);
                         if (e.Handeled)
@@ -170,10 +167,7 @@ namespace EFCore
                     {
                         //cancel operation
                         e.Handeled = true;
-                        if (e.Handeled)
-                        {
-                            return;
-                        }
+                        return;
                     }
                 }
             }
@@ -200,8 +194,8 @@ namespace EFCore
                     var typeMap = (lSpace.GetItemCollection(DataSpace.OSpace) as ObjectItemCollection);
                     foreach (AssociationType lAssociation in lCollection)
                     {
-                        Type lRefType = typeMap.GetClrType(lSpace.GetObjectSpaceType(((RelationshipEndMember)lAssociation.AssociationEndMembers[0]).GetEntityType()));
-                        PropertyInfo lProp = ((lAssociation as RelationshipType).RelationshipEndMembers[0].MetadataProperties.FirstOrDefault(t => t.Name == "ClrPropertyInfo").Value as PropertyInfo);
+                        Type lRefType = typeMap.GetClrType(lSpace.GetObjectSpaceType(lAssociation.AssociationEndMembers[0].GetEntityType()));
+                        PropertyInfo lProp = lAssociation.RelationshipEndMembers[0].MetadataProperties.FirstOrDefault(t => t.Name == "ClrPropertyInfo").Value as PropertyInfo;
                         //cancel operation
                         e.Handeled = lContext.Set(lRefType).Local.Cast<CustomEFObject>().Any(t => lProp.GetValue(t, null) == lObject);
                         if (e.Handeled)

@@ -229,8 +229,7 @@ namespace EFCore
             try
             {
                 aModification();
-                var lResult = modifications.Count > lCount;
-                return lResult;
+                return modifications.Count > lCount;
             }
             finally
             {
@@ -427,7 +426,7 @@ namespace EFCore
                     {
                         // Navigation property name is the link property name with "Link" removed.
                         // Example: OwnerLink becomes Owner.
-                        var lName = lProperty.Name.Replace("Link", string.Empty); ;
+                        var lName = lProperty.Name.Replace("Link", string.Empty);
                         var lNavigationProperty = lTypeInfo.GetProperty(lName);
                         if (lNavigationProperty != null && lNavigationProperty.CanWrite)
                         {

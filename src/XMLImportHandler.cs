@@ -78,7 +78,7 @@ namespace EFCore
             }
 
             //Проверить соответствие импортируемой модели данных с помощью версии сборки обмена данных (должно совпадать имя и младшая версия должна быть равной или меньше, чем у сборки контекста данных aContext)
-            AssemblyName exchangeAssembly = new System.Reflection.AssemblyName(exchangeAssemblyAttr.Value.ToString());
+            AssemblyName exchangeAssembly = new System.Reflection.AssemblyName(exchangeAssemblyAttr.Value);
             // Names must match exactly, including case.
             if (exchangeAssembly.Name != aContext.GetType().Assembly.GetName().Name)
             {
