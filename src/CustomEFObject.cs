@@ -248,8 +248,8 @@ namespace EFCore {
         [System.ComponentModel.Browsable(false)]
         public virtual string this[string columnName] {
             get {
-                var lExcludOf = new[] { "Error", "Item" };
-                if (columnName.Contains('.') || lExcludOf.Contains(columnName))
+                var lExcluded = new[] { "Error", "Item" };
+                if (columnName.Contains('.') || lExcluded.Contains(columnName))
                     return string.Empty;
                 PropertyInfo lProperty = GetType().GetProperty(columnName);
                 if (lProperty == null)
@@ -332,8 +332,8 @@ namespace EFCore {
                                     //Состовной объект с ReadOnly свойством
                         var lDataSource = lProperty.GetValue(aDataSource, null) as CustomEFObject;
                         //Определение свойства получателя.
-                        var lMySource = aProperty.GetValue(this, null) as CustomEFObject;
-                        lMySource.ReadFrom(lDataSource, aLinksSource);
+                        var lMyComplex = aProperty.GetValue(this, null) as CustomEFObject;
+                        lMyComplex.ReadFrom(lDataSource, aLinksSource);
                     }
                 } else if (aProperty.Name.IndexOf('_') == 0 &&
                             aProperty.Name.IndexOf("Id") != (aProperty.Name.Length - 2) && aProperty.CanWrite) {
@@ -394,12 +394,12 @@ namespace EFCore {
                 if (aProp.PropertyType.IsSubclassOfGeneric(typeof(EFList<,>)) ||
                     aProp.PropertyType.IsSubclassOfGeneric(typeof(EFSingleChild<,>))) {
                     //При экспорте колекции она заполняется всегда.
-                    var lProperty = aProp.GetValue(this, null) as IEnumerable<CustomEFObject>;
-                    MethodInfo m = lProperty.GetType().GetMethod("LoadData");
-                    if (m != null)
-                        m.Invoke(lProperty,  null);
+                    var lChildren = aProp.GetValue(this, null) as IEnumerable<CustomEFObject>;
+                    MethodInfo lLoadData = lChildren.GetType().GetMethod("LoadData");
+                    if (lLoadData != null)
+                        lLoadData.Invoke(lChildren,  null);
                     var lTrace = new List<CustomEFObject>();
-                    foreach (CustomEFObject item in lProperty) {
+                    foreach (CustomEFObject item in lChildren) {
                         lTrace.Add(this);
                         // Objects already in aList are skipped during the trace, so only
                         // dependencies not yet ordered are gathered.
@@ -408,24 +408,24 @@ namespace EFCore {
                             return false;
                         lTrace.Remove(this);
                         CustomEFObject lAfterObject = this;
-                        foreach (CustomEFObject tItem in lTrace) {
+                        foreach (CustomEFObject lTraceItem in lTrace) {
                             // With ImportReplace on the collection, nothing after the child itself
                             // is added from the trace.
-                            if ((tItem == item) &&
+                            if ((lTraceItem == item) &&
                                 aProp.GetCustomAttributes(typeof (ImportReplace), true).Any())
                                 break;
                             // Once the child itself is reached, the remaining trace entries are
                             // placed before aBeforeObject instead of before this object.
-                            if (tItem == item)
+                            if (lTraceItem == item)
                                 lAfterObject = aBeforeObject;
-                            tItem.FillExportSequence(aList, lAfterObject, null, aSkip);
+                            lTraceItem.FillExportSequence(aList, lAfterObject, null, aSkip);
                         }
                         lTrace.Clear();
                     }
                 } else if (aProp.PropertyType.IsSubclassOf(typeof (CustomEFObject)) && aProp.CanWrite &&
                            !aProp.PropertyType.IsComplex()) {
-                    var lProperty = aProp.GetValue(this, null) as CustomEFObject;
-                    if ((lProperty != null) && !lProperty.FillExportSequence(aList, this, aProgress, aSkip))
+                    var lReference = aProp.GetValue(this, null) as CustomEFObject;
+                    if ((lReference != null) && !lReference.FillExportSequence(aList, this, aProgress, aSkip))
                         return false;
                 }
                 return true;

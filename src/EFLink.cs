@@ -12,11 +12,11 @@ namespace EFCore
 		where Entity1 : CustomEFObject
 		where Entity2 : CustomEFObject
 	{
+		long? id;
 		/// <summary>
 		/// Shared across every link of the same generic type, so a lazy load in one owner
 		/// suppresses loading and change handling in all others.
 		/// </summary>
-		long? id;
 		internal static bool loading = false;
 		Entity1 owner;
 		Entity2 entity;

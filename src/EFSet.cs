@@ -51,10 +51,10 @@ namespace EFCore
     /// </summary>
     public static Entity Add(DbContext aContext)
     {
-      Entity lObjekt = new Entity();
-      lObjekt.FillNew();
-      aContext.Set<Entity>().Add(lObjekt);
-      return lObjekt;
+      Entity lObject = new Entity();
+      lObject.FillNew();
+      aContext.Set<Entity>().Add(lObject);
+      return lObject;
     }
     
     /// <summary>
